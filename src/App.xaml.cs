@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace NorleRen.Client;
+
+public partial class App : Application
+{
+}
