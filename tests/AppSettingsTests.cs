@@ -7,7 +7,8 @@ public class AppSettingsTests
     [Fact]
     public void WhatIsSavedLoadsBackWithTheSameDevice()
     {
-        var dir = Directory.CreateTempSubdirectory().FullName;
+        // A folder that does not exist yet, as on a first start.
+        var dir = Path.Combine(Directory.CreateTempSubdirectory().FullName, "config");
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", dir);
 
         var first = AppSettings.Load();

@@ -19,8 +19,9 @@ public sealed class AppSettings
     public string DeviceName { get; set; } = "";
     public long? CurrentNetworkId { get; set; }
 
-    private static string FilePath => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "NorleRen", "settings.json");
+    // DoNotVerify: the folder may not exist yet; Save creates it.
+    private static string FilePath => Path.Combine(Environment.GetFolderPath(
+        Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify), "NorleRen", "settings.json");
 
     public static AppSettings Load() =>
         File.Exists(FilePath) ? JsonSerializer.Deserialize<AppSettings>(File.ReadAllText(FilePath)) ?? new() : new();
