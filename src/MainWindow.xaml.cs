@@ -467,7 +467,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private async void BtnDisconnect_Click(object sender, RoutedEventArgs e)
+    private void BtnDisconnect_Click(object sender, RoutedEventArgs e)
     {
         _engine.Stop();
         StopTimer();
@@ -475,7 +475,6 @@ public partial class MainWindow : Window
         txtLocalIp.Text = "";
         lvPeers.ItemsSource = null;
         txtStatusBar.Text = "已断开";
-        await Task.CompletedTask;
     }
 
     private void StopTimer() => _timer.Stop();
@@ -508,13 +507,12 @@ public partial class MainWindow : Window
         }
     }
 
-    private async void Window_Closed(object sender, EventArgs e)
+    private void Window_Closed(object sender, EventArgs e)
     {
         // The timer is stopped before the engine so that no tick queries an engine that is
         // shutting down; the settings are saved one last time.
         _timer.Stop();
         _engine.Stop();
         _settings.Save();
-        await Task.CompletedTask;
     }
 }
