@@ -236,7 +236,7 @@ public partial class MainWindow : Window
     {
         if (lvNetworks.SelectedItem is NetworkSummary n)
         {
-            System.Windows.Clipboard.SetText(n.Code);
+            Clipboard.SetText(n.Code);
             lblCopyHint.Text = "已复制 ✓";
             txtStatusBar.Text = "适配码已复制：" + n.Code;
         }
@@ -274,7 +274,7 @@ public partial class MainWindow : Window
             await RefreshNetworksAsync();
 
             // 适配码直接复制，方便发给朋友
-            System.Windows.Clipboard.SetText(cfg.Code);
+            Clipboard.SetText(cfg.Code);
             MessageBox.Show(
                 $"组网「{cfg.Name}」创建成功！\n适配码: {cfg.Code}\n\n" +
                 "适配码已复制到剪贴板，发给朋友即可加入。\n现在自动连接组网（锚点启动约需 1 分钟）。",
